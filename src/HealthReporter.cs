@@ -84,19 +84,19 @@ public sealed class HealthReporter
     /// </summary>
     public Health Compute()
     {
-        var s = _settings.Current;
+        var settings = _settings.Current;
         var reasons = new List<string>();
-        if (!s.IsConfigured)
+        if (!settings.IsConfigured)
             reasons.Add("Not configured: pelrinoUrl and sourceName are required in config.json");
         if (_settings.ConfigError is not null)
             reasons.Add(_settings.ConfigError);
-        reasons.AddRange(s.Problems);
-        if (_aclProblem() is { } bad)
-            reasons.Add(bad);
+        reasons.AddRange(settings.Problems);
+        if (_aclProblem() is { } aclProblem)
+            reasons.Add(aclProblem);
         // Set by an earlier TryWriteLocal, so a failed write shows up in the next report, not the
         // one that failed.
-        if (WriteProblem is { } wp)
-            reasons.Add(wp);
+        if (WriteProblem is { } writeProblem)
+            reasons.Add(writeProblem);
 
         var registered = _registeredInLsa();
         // Only a definite false is a reason; null (registration unknown) adds nothing.
@@ -139,18 +139,18 @@ public sealed class HealthReporter
         var paused = File.Exists(_paths.PausedFile);
         var data = new Dictionary<string, object?>
         {
-            ["sourceName"] = s.SourceName,
+            ["sourceName"] = settings.SourceName,
             ["isHealthy"] = reasons.Count == 0,
             ["reasons"] = reasons,
             ["paused"] = paused,
             ["version"] = _version,
-            ["policyMode"] = s.PolicyMode.ToString(),
-            ["sync"] = s.SyncOn ? "On" : "Off",
+            ["policyMode"] = settings.PolicyMode.ToString(),
+            ["sync"] = settings.SyncOn ? "On" : "Off",
         };
-        data["policyCheckTimeoutMs"] = s.PolicyCheckTimeoutMs;
-        data["exclusions"] = s.Exclusions;
-        data["localSettings"] = s.LocalSettings;
-        data["pelrinoUrl"] = s.PelrinoUrl;
+        data["policyCheckTimeoutMs"] = settings.PolicyCheckTimeoutMs;
+        data["exclusions"] = settings.Exclusions;
+        data["localSettings"] = settings.LocalSettings;
+        data["pelrinoUrl"] = settings.PelrinoUrl;
         data["dllLoaded"] = loaded;
         data["queueDepth"] = queueDepth;
         data["outboxCount"] = _outbox.Count;
